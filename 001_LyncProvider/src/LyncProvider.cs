@@ -605,11 +605,11 @@ namespace LyncProvider
 
             IList<Participant> participants = conversation.Participants;
 
-            // In the Connecting state the local user placed the call, so the remote party is the
-            // callee. In any other state (Notified, as called from OnModalityStateChanged) the
-            // roles are swapped. "other" then holds the local user and "self" holds the remote
-            // party, so the Caller lines always describe whoever initiated the call.
-            if (state == ModalityState.Connecting)
+            // In the Connecting state the local user placed the call, so "other" holds the local
+            // user and "self" holds the remote party, the callee. In any other state (Notified, as
+            // called from OnModalityStateChanged) the roles are swapped, so the Caller lines always
+            // describe whoever initiated the call.
+            if (state != ModalityState.Connecting)
             {
                 foreach (Participant participant in participants)
                 {
