@@ -31,8 +31,8 @@ namespace PowerPhone.ViewModel
         private bool ClearLogEnteries = false;
         private PowerPhoneService _powerPhoneSvc;
         /// <summary>
-        /// Phone-call activities created on Ringing and not yet closed by a Connected event,
-        /// matched by phone number.
+        /// Phone-call activities created on Incoming (call connected) and not yet closed by an
+        /// Outgoing (call ended) event, matched by phone number.
         /// </summary>
         private List<_code.CallData> lstCallData;
         private Line _selectedLine;
@@ -634,7 +634,7 @@ namespace PowerPhone.ViewModel
                 });
             }));
             // Only incoming calls open the CRM caller page.
-            if (callLog.Type == PowerPhoneCti.CallType.Incoming)
+            if (callLog.Type == PowerPhoneCti.CallType.Inbound)
             {
                 OpenUri(callLog);
             }
@@ -646,22 +646,22 @@ namespace PowerPhone.ViewModel
         }
 
         /// <summary>
-        /// Ringing creates the CRM phone-call activity; Connected sets its end time on the oldest
-        /// pending entry for that number and drops it. Both require LogIncomingPhoneCalls, which is
-        /// only set after a CRM connection.
+        /// Incoming (the call connected) creates the CRM phone-call activity; Outgoing (the call
+        /// ended) sets its end time on the oldest pending entry for that number and drops it. Both
+        /// require LogIncomingPhoneCalls, which is only set after a CRM connection.
         /// </summary>
         void _ctiProvider_CallStateChanged(object sender, NewCallStateChangedEventArgs e)
         {
             if (e.IsIncomingCallDirection && LogIncomingPhoneCalls)
             {
-                if (e.CallState == PhoneCallState.Ringing)
+                if (e.CallState == PhoneCallState.Incoming)
                 {
                     CreatePhoneActivity(e.CallId, e.TimeStamp);
                 }
-                if (e.CallState == PhoneCallState.Connected)
+                if (e.CallState == PhoneCallState.Outgoing)
                 {
-                    // Several rings from the same number can be pending; ordering by StartTime
-                    // pairs the earliest ring first.
+                    // Several calls from the same number can be pending; ordering by StartTime
+                    // pairs the earliest call first.
                     var objCallData = lstCallData.FindAll(c => c.PhoneNumber == e.CallId).OrderBy(c => c.StartTime).FirstOrDefault();
                     if (objCallData != null)
                     {
@@ -942,7 +942,7 @@ namespace PowerPhone.ViewModel
 
         /// <summary>
         /// Records an incoming call as a phone-call activity addressed to the current CRM user,
-        /// with direction false, and remembers its id so the Connected event can set the end time.
+        /// with direction false, and remembers its id so the Outgoing event can set the end time.
         /// Failures are only written to the verbose trace.
         /// </summary>
         private void CreatePhoneActivity(string callId, DateTime timeStamp)

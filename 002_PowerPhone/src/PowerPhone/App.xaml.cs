@@ -1,11 +1,11 @@
-using BraraVik.Helper;
-using BraraVikCti;
+using PowerPhone.Helper;
+using PowerPhoneCti;
 using System;
 using System.Configuration;
 using System.Threading;
 using System.Windows;
 
-namespace BraraVik
+namespace PowerPhone
 {
     /// <summary>
     /// Interaction logic for App.xaml
@@ -57,7 +57,7 @@ namespace BraraVik
                 else
                 {
                     // Ping the previous instance. It will respond by displaying its main window.
-                    Interop.PostMessage((IntPtr)0xFFFF, Interop.WM_SHOWBRARAVIK, IntPtr.Zero, IntPtr.Zero);
+                    Interop.PostMessage((IntPtr)0xFFFF, Interop.WM_SHOWPOWERPHONE, IntPtr.Zero, IntPtr.Zero);
 
                     // Shutdown the duplicate instance.
                     Shutdown();

@@ -1,12 +1,12 @@
-using BraraVik.Helper;
-using BraraVik.ViewModel;
-using BraraVikCti;
+using PowerPhone.Helper;
+using PowerPhone.ViewModel;
+using PowerPhoneCti;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace BraraVik
+namespace PowerPhone
 {
     /// <summary>
     /// Interaction logic for ConnectionWindow.xaml
