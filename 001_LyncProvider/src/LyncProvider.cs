@@ -605,10 +605,10 @@ namespace LyncProvider
 
             IList<Participant> participants = conversation.Participants;
 
-            // In the Connecting state the local user placed the call, so "other" holds the local
-            // user and "self" holds the remote party, the callee. In any other state (Notified, as
-            // called from OnModalityStateChanged) the roles are swapped, so the Caller lines always
-            // describe whoever initiated the call.
+            // In any state but Connecting (Notified, as called from OnModalityStateChanged) the
+            // remote party rang in, so "self" holds the local user and "other" the caller. In the
+            // Connecting state the local user placed the call and the roles are swapped, so the
+            // Caller lines always describe whoever initiated the call.
             if (state != ModalityState.Connecting)
             {
                 foreach (Participant participant in participants)

@@ -64,14 +64,13 @@ namespace Microsoft.Lync.Model.Conversation
         /// Places a call: the conversation is added with both participants while its audio
         /// modality is Connecting
         /// </summary>
-        internal Conversation StartCall(Contact callee)
+        internal void StartCall(Contact callee)
         {
             Conversation conversation = new Conversation(new Contact(_client.Uri, _client.Uri));
             conversation.Participants.Add(new Participant(callee, false));
             conversation.AudioVideo.State = ModalityState.Connecting;
             Add(conversation);
             conversation.AudioVideo.RaiseStateChanged(ModalityState.Disconnected);
-            return conversation;
         }
 
         private void Add(Conversation conversation)
