@@ -4,6 +4,7 @@ using Microsoft.Lync.Model.Extensibility;
 using PowerPhoneCti;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace LyncProvider
@@ -180,10 +181,11 @@ namespace LyncProvider
 
                 if (!string.IsNullOrWhiteSpace(_IgnoreCallCallIdStartsWith))
                 {
-                    // Empty pieces such as those from ",," or a trailing comma are dropped.
-                    // Surrounding spaces are kept here and trimmed at comparison time.
+                    // Empty pieces such as those from ",," or a trailing comma are dropped, and so are
+                    // pieces of spaces only. Surrounding spaces are kept here and trimmed at
+                    // comparison time.
                     _IgnoreCallCallIdStartsWithList.AddRange(_IgnoreCallCallIdStartsWith.Split(new char[] { ',' },
-                       StringSplitOptions.RemoveEmptyEntries));
+                       StringSplitOptions.RemoveEmptyEntries).Where(piece => piece.TrimStart(' ').Length > 0));
                 }
             }
         }
@@ -386,12 +388,13 @@ namespace LyncProvider
             try
             {
                 // EndStartConversation must be called to complete the asynchronous start. Any
-                // LyncClientException it raises surfaces here, on the callback's thread.
+                // LyncClientException it raises surfaces here, on the callback's thread, where no
+                // caller can catch it, so it goes out as trace text.
                 ConversationWindow cw = _Automation.EndStartConversation(ar);
             }
             catch (LyncClientException ex)
             {
-                throw new Exception("LynkException" + ex);
+                OnNewCallTrace("LynkException" + ex);
             }
         }
 
@@ -401,7 +404,11 @@ namespace LyncProvider
         public void ShutDown()
         {
             // After shutdown, AvailableLines returns null, and MakeCall cannot be used until a new
-            // line is set.
+            // line is set. The client's conversation events are unhooked.
+            if (_Client != null)
+            {
+                _Client.ConversationManager.ConversationAdded -= ConversationManager_ConversationAdded;
+            }
             _Client = null;
             _ActiveLine = null;
             _AvailableLines = null;
@@ -582,9 +589,9 @@ namespace LyncProvider
         {
             StringBuilder info = new StringBuilder();
             info.AppendLine("------------------------------------------------------------");
-            // Reads the Subject property. This throws if the conversation has no subject value.
+            // Reads the Subject property. A conversation with no subject value shows an empty one.
             info.AppendLine("        Conversation Subject: " +
-                conversation.Properties[ConversationProperty.Subject].ToString());
+                Convert.ToString(conversation.Properties[ConversationProperty.Subject]));
             info.AppendLine("        Conversation State: " + conversation.State);
             info.AppendLine("------------------------------------------------------------");
 

@@ -38,20 +38,27 @@ namespace Microsoft.Lync.Model.Extensibility
 
         /// <summary>
         /// Places the call at once: the conversation with the invitee is added, its audio modality
-        /// goes to Connecting, then the callback runs. A bare number is called as "tel:number".
+        /// goes to Connecting, then the callback runs. A bare number is called as "tel:number"; an
+        /// empty invitee fails the start, which EndStartConversation reports.
         /// </summary>
         public IAsyncResult BeginStartConversation(AutomationModalities modalities, IEnumerable<string> participantUris,
             IDictionary<AutomationModalitySettings, object> settings, AsyncCallback callback, object state)
         {
             string uri = participantUris.First();
-            if (!uri.Contains(":"))
-            {
-                uri = "tel:" + uri;
-            }
-            _client.ConversationManager.StartCall(new Contact(uri, uri));
-
             TaskCompletionSource<ConversationWindow> result = new TaskCompletionSource<ConversationWindow>(state);
-            result.SetResult(new ConversationWindow());
+            if (uri.Length == 0)
+            {
+                result.SetException(new LyncClientException("The invitee has no address"));
+            }
+            else
+            {
+                if (!uri.Contains(":"))
+                {
+                    uri = "tel:" + uri;
+                }
+                _client.ConversationManager.StartCall(new Contact(uri, uri));
+                result.SetResult(new ConversationWindow());
+            }
             if (callback != null)
             {
                 callback(result.Task);
@@ -61,7 +68,12 @@ namespace Microsoft.Lync.Model.Extensibility
 
         public ConversationWindow EndStartConversation(IAsyncResult asyncResult)
         {
-            return ((Task<ConversationWindow>)asyncResult).Result;
+            Task<ConversationWindow> start = (Task<ConversationWindow>)asyncResult;
+            if (start.IsFaulted)
+            {
+                throw start.Exception.InnerException;
+            }
+            return start.Result;
         }
     }
 }

@@ -104,7 +104,8 @@ namespace Microsoft.Lync.Model.Conversation
             Participants = new List<Participant>();
             Participants.Add(new Participant(self, true));
             Properties = new Dictionary<ConversationProperty, object>();
-            Properties[ConversationProperty.Subject] = string.Empty;
+            // An ordinary call has no subject
+            Properties[ConversationProperty.Subject] = null;
             Modalities = new Dictionary<ModalityTypes, Modality>();
             Modalities[ModalityTypes.AudioVideo] = new Modality(this);
         }

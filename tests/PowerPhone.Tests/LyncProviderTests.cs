@@ -58,6 +58,9 @@ namespace PowerPhone.Tests
             Assert.Equal(new[] { PhoneCallState.Incoming, PhoneCallState.Outgoing }, _states.ConvertAll(s => s.CallState).ToArray());
             Assert.All(_states, s => Assert.Equal("5551234567", s.CallId));
             Assert.All(_states, s => Assert.False(s.IsIncomingCallDirection));
+
+            _provider.MakeCall("");
+            Assert.Contains(_traces, t => t.StartsWith("LynkException"));
         }
 
         [Fact]
@@ -73,6 +76,12 @@ namespace PowerPhone.Tests
             Assert.Equal(new[] { PhoneCallState.Incoming, PhoneCallState.Outgoing, PhoneCallState.Incoming, PhoneCallState.Outgoing },
                 _states.ConvertAll(s => s.CallState).ToArray());
             Assert.All(_states, s => Assert.True(s.IsIncomingCallDirection));
+
+            _provider.ShutDown();
+            int traces = _traces.Count;
+            RingIn("5557654321");
+            Assert.Equal(4, _states.Count);
+            Assert.Equal(traces, _traces.Count);
         }
 
         [Fact]
@@ -85,7 +94,7 @@ namespace PowerPhone.Tests
             RingIn(new Contact("sip:carol@example.com", "Carol"));
             Assert.Empty(_states);
 
-            _provider.IgnoreCallCallIdStartsWith = "+ab";
+            _provider.IgnoreCallCallIdStartsWith = "+ab, ";
             RingIn("+AB12345678");
             Assert.Empty(_states);
 

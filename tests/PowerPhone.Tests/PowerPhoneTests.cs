@@ -6,6 +6,7 @@ using PowerPhone.Helper;
 using PowerPhone.ViewModel;
 using PowerPhoneCti;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Configuration;
 using System.IO;
@@ -121,6 +122,10 @@ namespace PowerPhone.Tests
         [Fact]
         public void SavedSettingsAreReloadedAndApplyToTheProvider()
         {
+            ConfigHelper.UpdateConfig(new List<KeyValuePair<string, string>>
+            {
+                new KeyValuePair<string, string>("IgnoreCallNumberLengthLessThan", "")
+            }, ConfigHelper.GetConfig());
             MainWindowViewModel viewModel = StartViewModel();
             FakeOrganizationService service = ConnectCrm(viewModel, "Yes");
 

@@ -231,6 +231,7 @@ namespace PowerPhone
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
             // Unlike ExitApplication, this path does not stop the WCF service.
+            PowerPhoneNotifyIcon.Visible = false;
             _mainViewModel.ShutdownTapiMgr();
             Application.Current.Shutdown();
         }
@@ -289,11 +290,12 @@ namespace PowerPhone
         }
 
         /// <summary>
-        /// Stops the TAPI manager and the WCF service before shutting down; the null check covers
-        /// an exit before Window_Loaded has set the view model.
+        /// Hides the tray icon and stops the TAPI manager and the WCF service before shutting down;
+        /// the null check covers an exit before Window_Loaded has set the view model.
         /// </summary>
         private void ExitApplication()
         {
+            PowerPhoneNotifyIcon.Visible = false;
             if (_mainViewModel != null)
             {
                 _mainViewModel.ShutdownTapiMgr();

@@ -589,14 +589,14 @@ namespace PowerPhone.ViewModel
                         {
                             _availableLines.Add(line);
                         }
-                        // Convert.ToInt32 returns 0 for null but throws on an empty or non-numeric
-                        // string; the catch below then logs it and the remaining setup steps are
-                        // skipped.
-                        _ctiProvider.IgnoreCallCallIdLength = Convert.ToInt32(IgnoreNumberLessThan);
-                        _ctiProvider.IgnoreCallCallIdStartsWith = IgnoreNumberStartsWith;
                         _ctiProvider.NewCallLog += _ctiProvider_NewCallLog;
                         _ctiProvider.NewCallTrace += _ctiProvider_NewCallTrace;
                         _ctiProvider.NewCallStateChanged += _ctiProvider_CallStateChanged;
+                        // Convert.ToInt32 returns 0 for null but throws on an empty or non-numeric
+                        // string; the catch below then logs it and the ignore rules are skipped,
+                        // while the events above stay hooked.
+                        _ctiProvider.IgnoreCallCallIdLength = Convert.ToInt32(IgnoreNumberLessThan);
+                        _ctiProvider.IgnoreCallCallIdStartsWith = IgnoreNumberStartsWith;
                     }
                     else
                     {
