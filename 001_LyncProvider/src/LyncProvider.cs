@@ -404,11 +404,8 @@ namespace LyncProvider
         public void ShutDown()
         {
             // After shutdown, AvailableLines returns null, and MakeCall cannot be used until a new
-            // line is set. The client's conversation events are unhooked.
-            if (_Client != null)
-            {
-                _Client.ConversationManager.ConversationAdded -= ConversationManager_ConversationAdded;
-            }
+            // line is set. Clearing the line unhooks the client's conversation events.
+            SetActiveLine(null);
             _Client = null;
             _ActiveLine = null;
             _AvailableLines = null;
