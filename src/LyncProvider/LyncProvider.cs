@@ -259,7 +259,7 @@ namespace LyncProvider
                 {
                     if (!participant.IsSelf)
                     {
-                        callId = GetU16PhoneNumberFromUri(participant);
+                        callId = GetPhoneNumberFromUri(participant);
                     }
                 }
 
@@ -291,7 +291,7 @@ namespace LyncProvider
         /// </summary>
         /// <param name="participant"></param>
         /// <returns>the phone number or null if the Lync URI cant be parsed properly</returns>
-        private static string GetU16PhoneNumberFromUri(Participant participant)
+        private static string GetPhoneNumberFromUri(Participant participant)
         {
             string fullUri = participant.Contact.Uri;
 
@@ -390,7 +390,7 @@ namespace LyncProvider
                 // EndStartConversation must be called to complete the asynchronous start. Any
                 // LyncClientException it raises surfaces here, on the callback's thread, where no
                 // caller can catch it, so it goes out as trace text.
-                ConversationWindow cw = _Automation.EndStartConversation(ar);
+                _Automation.EndStartConversation(ar);
             }
             catch (LyncClientException ex)
             {
@@ -768,9 +768,9 @@ namespace LyncProvider
         /// <summary>
         /// Writes out the ProcessNewCall
         /// </summary>
-        /// <param name="_Conversation"></param>
+        /// <param name="conversation"></param>
         /// <param name="timeStamp"></param>
-        private void ProcessNewCall(Conversation _Conversation, DateTime timeStamp)
+        private void ProcessNewCall(Conversation conversation, DateTime timeStamp)
         {
             bool raiseCallLog = false;
 
@@ -781,20 +781,20 @@ namespace LyncProvider
             // Only an outbound call, where the modality is still Connecting, fills callId. For an
             // inbound call callId stays empty, so CheckCallId rejects it and no call log is raised
             // at this point. callName is never filled and is always sent empty.
-            if (_Conversation.Modalities.ContainsKey(ModalityTypes.AudioVideo))
+            if (conversation.Modalities.ContainsKey(ModalityTypes.AudioVideo))
             {
-                if (_Conversation.Modalities[ModalityTypes.AudioVideo].State == ModalityState.Connecting)
+                if (conversation.Modalities[ModalityTypes.AudioVideo].State == ModalityState.Connecting)
                 {
                     // This is an outbound call
                     Participant other = null;
-                    foreach (Participant participant in _Conversation.Participants)
+                    foreach (Participant participant in conversation.Participants)
                     {
                         if (!participant.IsSelf)
                         {
                             other = participant;
 
                             string fullUri = other.Contact.Uri;
-                            // This repeats the extraction in GetU16PhoneNumberFromUri. A change to
+                            // This repeats the extraction in GetPhoneNumberFromUri. A change to
                             // the parsing rules needs to be made in both places.
                             if (fullUri.StartsWith("tel:"))
                             {
@@ -830,9 +830,6 @@ namespace LyncProvider
 
             if (CheckCallId(callId))
             {
-                // Save the information about a new call
-                CallProcessed _CallProcessed = new CallProcessed(0, DateTime.Now);
-
                 raiseCallLog = true;
             }
 

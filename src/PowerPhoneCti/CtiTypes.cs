@@ -49,21 +49,6 @@ namespace PowerPhoneCti
     }
 
     /// <summary>
-    /// Marks a call that a provider has processed
-    /// </summary>
-    public class CallProcessed
-    {
-        /// <summary>
-        /// Creates the mark for a call
-        /// </summary>
-        /// <param name="callHandle">The provider's handle of the call</param>
-        /// <param name="timeStamp">When the call was processed</param>
-        public CallProcessed(int callHandle, DateTime timeStamp)
-        {
-        }
-    }
-
-    /// <summary>
     /// Carries a new call log entry
     /// </summary>
     public class NewCallLogEventArgs : EventArgs
