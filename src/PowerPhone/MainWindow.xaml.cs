@@ -32,12 +32,12 @@ namespace PowerPhone
         private System.Windows.Forms.NotifyIcon PowerPhoneNotifyIcon;
         private System.Windows.Forms.ContextMenu contextMenu1;
         private System.Windows.Forms.MenuItem exitMenuItem_tray;
-        private System.ComponentModel.IContainer componentss;
+        private System.ComponentModel.IContainer components;
 
         public MainWindow()
         {
             InitializeComponent();
-            componentss = new System.ComponentModel.Container();
+            components = new System.ComponentModel.Container();
             this.contextMenu1 = new System.Windows.Forms.ContextMenu();
             this.exitMenuItem_tray = new System.Windows.Forms.MenuItem();
 
@@ -51,7 +51,7 @@ namespace PowerPhone
 
 
             // Create the NotifyIcon.
-            this.PowerPhoneNotifyIcon = new System.Windows.Forms.NotifyIcon(this.componentss);
+            this.PowerPhoneNotifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
             // Uses the icon embedded in this executable for the tray.
             this.PowerPhoneNotifyIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
@@ -232,7 +232,7 @@ namespace PowerPhone
         {
             // Unlike ExitApplication, this path does not stop the WCF service.
             PowerPhoneNotifyIcon.Visible = false;
-            _mainViewModel.ShutdownTapiMgr();
+            _mainViewModel.ShutdownCtiProvider();
             Application.Current.Shutdown();
         }
 
@@ -286,11 +286,11 @@ namespace PowerPhone
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            _mainViewModel.ShutdownTapiMgr();
+            _mainViewModel.ShutdownCtiProvider();
         }
 
         /// <summary>
-        /// Hides the tray icon and stops the TAPI manager and the WCF service before shutting down;
+        /// Hides the tray icon and stops the CTI provider and the WCF service before shutting down;
         /// the null check covers an exit before Window_Loaded has set the view model.
         /// </summary>
         private void ExitApplication()
@@ -298,7 +298,7 @@ namespace PowerPhone
             PowerPhoneNotifyIcon.Visible = false;
             if (_mainViewModel != null)
             {
-                _mainViewModel.ShutdownTapiMgr();
+                _mainViewModel.ShutdownCtiProvider();
                 _mainViewModel.ShutdownWCFService();
             }
             // Shutdown is queued through the dispatcher so the current tray or menu click handler

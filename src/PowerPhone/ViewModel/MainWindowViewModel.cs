@@ -498,11 +498,11 @@ namespace PowerPhone.ViewModel
         {
             // Reads the prefix straight from the config file, so a missing
             // DialNumberForOutgoingCalls key throws here, outside the try block.
-            var r = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["DialNumberForOutgoingCalls"].Value.ToString();
+            var outgoingPrefix = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["DialNumberForOutgoingCalls"].Value;
             string numberToDial = _originalPhoneNumber;
-            if (r != null)
+            if (outgoingPrefix != null)
             {
-                numberToDial = r + _originalPhoneNumber;
+                numberToDial = outgoingPrefix + _originalPhoneNumber;
             }
 
             try
@@ -676,7 +676,7 @@ namespace PowerPhone.ViewModel
             }
         }
 
-        public void ShutdownTapiMgr()
+        public void ShutdownCtiProvider()
         {
             if (_ctiProvider != null)
             {
@@ -934,10 +934,10 @@ namespace PowerPhone.ViewModel
 
             crmUrl += "WebResources/pocall_/PowerPhone.html?data=" + Uri.EscapeDataString(callerIDQueryName + "=" + callLog.CallId + crmUrlQuery);
 
-            IntPtr hooked = GetForegroundWindow();
+            IntPtr foregroundWindow = GetForegroundWindow();
 
             Process.Start(crmUrl);
-            System.Threading.Thread.Sleep(300); SetForegroundWindow(hooked);
+            System.Threading.Thread.Sleep(300); SetForegroundWindow(foregroundWindow);
         }
 
         /// <summary>
@@ -963,12 +963,12 @@ namespace PowerPhone.ViewModel
                 activity["to"] = new Microsoft.Xrm.Sdk.Entity[] { from };
                 activity["directioncode"] = false;
 
-                Guid callId1 = orgService.Create(activity);
+                Guid phoneCallActivityId = orgService.Create(activity);
 
                 lstCallData.Add(new _code.CallData
                 {
                     PhoneNumber = callId,
-                    PhoneCallActivityId = callId1,
+                    PhoneCallActivityId = phoneCallActivityId,
                     StartTime = timeStamp
                 });
 
@@ -982,7 +982,7 @@ namespace PowerPhone.ViewModel
                     }
 
                     // The record id is wrapped in URL-encoded braces as the entity page expects.
-                    crmUrl = crmUrl + "main.aspx?" + "etn=phonecall&pagetype=entityrecord&id=%7b" + callId1.ToString() + "%7D";
+                    crmUrl = crmUrl + "main.aspx?" + "etn=phonecall&pagetype=entityrecord&id=%7b" + phoneCallActivityId.ToString() + "%7D";
                     Process.Start(crmUrl);
                 }
             }
