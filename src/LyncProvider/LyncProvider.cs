@@ -404,10 +404,9 @@ namespace LyncProvider
         public void ShutDown()
         {
             // After shutdown, AvailableLines returns null, and MakeCall cannot be used until a new
-            // line is set. Clearing the line unhooks the client's conversation events.
+            // line is set. Clearing the line unhooks the client's conversation events and drops the
+            // client.
             SetActiveLine(null);
-            _Client = null;
-            _ActiveLine = null;
             _AvailableLines = null;
         }
 

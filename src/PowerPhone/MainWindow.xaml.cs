@@ -317,9 +317,6 @@ namespace PowerPhone
 
         private void Exit_Click(object sender, RoutedEventArgs e)
         {
-            // The tray icon is hidden first so it does not linger in the notification area after
-            // exit.
-            PowerPhoneNotifyIcon.Visible = false;
             ExitApplication();
         }
 
